@@ -25,7 +25,7 @@ namespace LanroRen.Tests
     {
       hkBehaviorGraph graph = new hkCharacter(new hkRefFile(s_behaviorFile)).Behavior[0];
       Assert.Equal("Locomotion", graph.Name);
-      Assert.Equal(8, Havok.Methods.getVariableIndex(graph.BehaviorGraphCLI, "target"));
+      Assert.Equal("target", graph.BehaviorGraphCLI.m_variableNames[8]);
       Assert.Equal(hkVariableTypeEnum.VECTOR4, graph.Variables[8].VariableType);
       hkTransition walkToRun = graph.Transitions[1];
       Assert.Equal("Walk", walkToRun.StateFrom.Deref(0).Name);

@@ -168,9 +168,9 @@ namespace Havok
           s_readDone.WaitOne(100);
         }
       }
-      catch (ObjectDisposedException)
+      catch (InvalidOperationException)
       {
-        // DisconnectNetwork closed the socket, or the window is gone.
+        // DisconnectNetwork closed the socket (ObjectDisposedException), or the window is gone.
       }
     }
 
