@@ -21,6 +21,7 @@ namespace LanroRen.Tests
   public class ConnectDialogTests : IDisposable
   {
     private static readonly string s_dir = AppDomain.CurrentDomain.BaseDirectory;
+    private static readonly MethodInfo s_raiseIdle = typeof(Application).GetMethod("RaiseIdle", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 
     private List<Process> m_games = new List<Process>();
     private hkViewportCharacter m_character;
@@ -103,12 +104,11 @@ namespace LanroRen.Tests
 
     private static void Pump(Func<bool> until, int milliseconds = 10000)
     {
-      MethodInfo raiseIdle = typeof(Application).GetMethod("RaiseIdle", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
       Stopwatch watch = Stopwatch.StartNew();
       while (!until() && watch.ElapsedMilliseconds < milliseconds)
       {
         Application.DoEvents();
-        raiseIdle.Invoke(null, new object[] { EventArgs.Empty });
+        s_raiseIdle.Invoke(null, new object[] { EventArgs.Empty });
         Thread.Sleep(5);
       }
     }
@@ -289,10 +289,9 @@ namespace LanroRen.Tests
     {
       Connect(StartGame("Locomotion.session"));
       Assert.Equal("Connected to remote server", Status);
-      MethodInfo raiseIdle = typeof(Application).GetMethod("RaiseIdle", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
       for (int i = 0; i <= 50; i++)
       {
-        raiseIdle.Invoke(null, new object[] { EventArgs.Empty });
+        s_raiseIdle.Invoke(null, new object[] { EventArgs.Empty });
       }
       Assert.Equal("Waiting for server...", Status);
     }
