@@ -157,7 +157,7 @@ namespace Havok
     {
       try
       {
-        while (socket == s_socket && socket.Poll(-1, SelectMode.SelectRead))
+        while (socket == s_socket && !s_socketClosed && socket.Poll(-1, SelectMode.SelectRead))
         {
           Control window = Control.FromHandle(s_window);
           if (window == null)
