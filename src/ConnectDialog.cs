@@ -570,14 +570,14 @@ namespace LanroRen
                 }
                 if (states.Count > 0 && states.Count == behaviors.Count)
                 {
-                    // Transitions is padded with nulls up to the number of states. Any slot that
-                    // holds a transition has its state cleared, so each index carries either a
-                    // state or a transition.
+                    // Transitions is padded with nulls up to the number of states. Any state slot
+                    // whose index holds a transition has its state cleared, so each index carries
+                    // either a state or a transition; transitions past the states have no state.
                     while (transitions.Count < states.Count)
                     {
                         transitions.Add(null);
                     }
-                    for (int i = 0; i < transitions.Count; i++)
+                    for (int i = 0; i < states.Count; i++)
                     {
                         hkTransition t = transitions[i];
                         if (t != null)

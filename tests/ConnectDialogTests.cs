@@ -221,20 +221,22 @@ namespace LanroRen.Tests
     }
 
     [Fact]
-    public void Attach_DropsSampleWithNodesOutOfStep()
+    public void Attach_DropsNodesOutOfStep_KeepsTransitionsPastStates()
     {
       string session = Path.GetTempFileName();
       File.WriteAllLines(session, new string[]
       {
         "behavior Locomotion 1",
         "sample Locomotion words=0:1069547520 quads= nodes=Locomotion/0/Idle stateIds=0,1 transitions= pose=0/0/0/0/0/0/1",
-        "sample Locomotion words=2:7 quads= nodes=Locomotion/0/Idle stateIds=0 transitions= pose=0/0/0/0/0/0/1",
+        "sample Locomotion words=2:7 quads= nodes=Locomotion/0/Idle stateIds=0 transitions=0/10/1/0/0,0/11/2/1/1 pose=0/0/0/0/0/0/1",
       });
       Connect(StartGame(session));
       Attach(0);
       Pump(() => Variable("gait").Value == 7);
       Assert.Equal(7, Variable("gait").Value);
       Assert.Equal(0, Variable("speed").Value);
+      Assert.Equal(new hkState[] { null }, m_character.ActiveStates);
+      Assert.Equal(new[] { "IdleToWalk", "WalkToRun" }, m_character.ActiveTransitions.Select(t => t.Name));
     }
 
     [Fact]
