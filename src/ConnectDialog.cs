@@ -402,6 +402,8 @@ namespace LanroRen
       // Tell the library not to call back while we're connecting
       // NOTE: Library at this point only supports one connection
       Havok.Methods.SupressPollForNewClient(true);
+      // Removed first, like the idle handler below, so that closing removes the only one.
+      Application.RemoveMessageFilter(this);
       Application.AddMessageFilter(this);
       // Convert.ToInt32 throws if the port text is not a valid integer.
       Havok.Methods.ConnectNetwork(this.Handle, remoteMachineText.Text, Convert.ToInt32(remotePortText.Text));
@@ -796,6 +798,10 @@ namespace LanroRen
       // receiver added in the constructor.
       hkMessagePump.RemoveReceiver(new hkMessagePump.Callback(OnMessage));
       Disconnect();
+      // The closed dialog stops polling: the filter, idle handler and timer no longer hold it.
+      Application.RemoveMessageFilter(this);
+      Application.Idle -= new EventHandler(this.OnApplicationIdle);
+      m_AutoConnectTimer.Stop();
       // Clearing the static references lets a new ConnectDialog take the singleton slot.
       s_SingletonDialog = null;
       s_ConnectDialogOpen = false;

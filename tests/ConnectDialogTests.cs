@@ -276,14 +276,21 @@ namespace LanroRen.Tests
     }
 
     [Fact]
-    public void Close_LeavesThePumpAndTheSingleton()
+    public void Close_LeavesThePumpTheSingletonAndTheNetwork()
     {
       Assert.Same(m_dialog, ConnectDialog.s_SingletonDialog);
+      Connect(StartGame("Locomotion.session"));
+      ListBox list = Find<ListBox>("behaviorsList");
+      list.Items.Clear();
       m_dialog.Close();
       hkMessagePump.Send(null, "DetachRemoteBehavior", null, null, null);
       Assert.Equal("", NewOutput);
       Assert.Null(ConnectDialog.s_SingletonDialog);
       Assert.False(ConnectDialog.s_ConnectDialogOpen);
+
+      StartGame("Locomotion.session", "127.0.0.1:" + Havok.hbtHavokEnvironment.getInstance().getPort());
+      Pump(() => list.Items.Count > 0, 500);
+      Assert.Empty(list.Items);
     }
 
     [Fact]
