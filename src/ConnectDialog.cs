@@ -549,7 +549,7 @@ namespace LanroRen
                                 hkDataStore.GetRootBehaviorCLI(state);
                                 if (state.StateID == stateId)
                                 {
-                                    states.Add(possibleStates[j] as hkState);
+                                    states.Add(state);
                                     behaviors.Add(behavior);
                                     break;
                                 }
