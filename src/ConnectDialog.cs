@@ -533,8 +533,6 @@ namespace LanroRen
                 bool isStateDifferent = activeNodes.Count / 3 == m_LastActiveNodes.Count;
                 for (int i = 0; i < activeStateIds.Count; i++)
                 {
-                    string behaviorGraph = activeNodes[i * 3 + 0];
-                    string id = activeNodes[i * 3 + 1];
                     string stateName = activeNodes[i * 3 + 2];
                     int stateId = activeStateIds[i];
                     List<hkIRefFileItem> possibleStates = rootFile.EnumItems(null, stateName, 1, -1);
