@@ -472,7 +472,6 @@ namespace LanroRen
         // activeTransitionInfo holds five ints per transition. A sample that breaks either layout
         // is dropped; everything below indexes on these strides.
         if (activeStateIds.Count * 3 != activeNodes.Count || activeTransitionInfo.Count % 5 != 0) // data corruption occurs!
-
             return;
 
         LanroRen.Viewport.hkViewportCharacter currentCharacter = LanroRen.Viewport.hkViewportContainer.CurrentViewportCharacter;
@@ -556,7 +555,7 @@ namespace LanroRen
                     }
                     if(isStateDifferent)
                     if (activeNodes[i * 3 + 2] != m_LastActiveNodes[i])
-                        isStateDifferent = false;;
+                        isStateDifferent = false;
                 }
                 if (!isStateDifferent)
                 {
