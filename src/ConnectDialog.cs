@@ -500,10 +500,10 @@ namespace LanroRen
                             // Within a transition record, +1 is the event id, +2 the target state
                             // id, +3 the source state id and +4 the priority. Slot +0 is not read
                             // here.
-                            bool nonEmptyStateFrom = t.StateFrom.RefCount > 0 ? t.StateFrom.Deref(0).StateCLI.m_stateId == activeTransitionInfo[i + 3] : false;
+                            bool stateFromMatches = t.StateFrom.RefCount > 0 ? t.StateFrom.Deref(0).StateCLI.m_stateId == activeTransitionInfo[i + 3] : false;
                             int eventId = info.m_eventId;
                             if (activeTransitionInfo[i + 1] == eventId)
-                                if (nonEmptyStateFrom && activeTransitionInfo[i + 2] == t.StateTo.Deref(0).StateCLI.m_stateId && activeTransitionInfo[i + 4] == info.m_priority)
+                                if (stateFromMatches && activeTransitionInfo[i + 2] == t.StateTo.Deref(0).StateCLI.m_stateId && activeTransitionInfo[i + 4] == info.m_priority)
                                 {
                                     transitions.Add(t);
                                     if (!isTransitionDifferent && t.Name != m_LastActiveTransitions[i / 5])
@@ -526,10 +526,10 @@ namespace LanroRen
             hkRefFile rootFile = LanroRen.Viewport.hkViewportContainer.CurrentViewportCharacter.Character.QuickDeref(0).BehaviorFile.QuickDeref(0);
             if (rootFile != null)
             {
-                // Despite its name, isStateDifferent is true while the node list still matches the
-                // previous one: it starts true only when the counts agree and turns false at the
-                // first changed state name. A false value is what triggers the log below.
-                bool isStateDifferent = activeNodes.Count / 3 == m_LastActiveNodes.Count;
+                // isStateSame is true while the node list still matches the previous one: it starts
+                // true only when the counts agree and turns false at the first changed state name. A
+                // false value is what triggers the log below.
+                bool isStateSame = activeNodes.Count / 3 == m_LastActiveNodes.Count;
                 for (int i = 0; i < activeStateIds.Count; i++)
                 {
                     string stateName = activeNodes[i * 3 + 2];
@@ -553,11 +553,11 @@ namespace LanroRen
                             }
                         }
                     }
-                    if(isStateDifferent)
+                    if(isStateSame)
                     if (activeNodes[i * 3 + 2] != m_LastActiveNodes[i])
-                        isStateDifferent = false;
+                        isStateSame = false;
                 }
-                if (!isStateDifferent)
+                if (!isStateSame)
                 {
                     m_LastActiveNodes.Clear();
                     // Steps through the triples, reading only the state name at offset 2.
